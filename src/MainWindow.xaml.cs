@@ -104,7 +104,7 @@ namespace ZeroconfTest.NetFx
                     try
                     {
                         networkInterfaceId = this.GetIndexOfNetworkInterface(networkInterface);
-                        engines.AddRange((await this.ScanEnginesFromNetworkInterface(networkInterfaceId)));
+                        engines.AddRange(await this.ScanEnginesFromNetworkInterface(networkInterfaceId));
                     }
                     catch (Exception)
                     {
@@ -128,7 +128,7 @@ namespace ZeroconfTest.NetFx
             }
 
             networkInterfaceId = this.GetIndexOfNetworkInterface(this.NetworkInterfaces[selectedNetworkAdapator]);
-            engines = (await ScanEnginesFromNetworkInterface(networkInterfaceId));
+            engines = await this.ScanEnginesFromNetworkInterface(networkInterfaceId);
 
             return engines;
         }
